@@ -1,0 +1,27 @@
+using System.IO;
+using System.Xml.Serialization;
+
+namespace MileZo
+{
+    public static class XmlIO
+    {
+        //´ÓxmlÎÄ¼þ¶ÁÈ¡³öÊµÀý
+        public static T Open<T>(string filename)
+        {
+            XmlSerializer stream = new XmlSerializer(typeof(T));
+            FileStream file = new FileStream(filename, FileMode.Open);
+            T obj = (T)stream.Deserialize(file);
+            file.Close();
+            return obj;
+        }
+
+        //½«Ä³¸öÊµÀý¶ÔÏóÐ´³öÎªxmlÎÄ¼þ
+        public static void Save<T>(string filename, T obj)
+        {
+            XmlSerializer stream = new XmlSerializer(typeof(T));
+            FileStream file = new FileStream(filename, FileMode.Create);
+            stream.Serialize(file, obj);
+            file.Close();
+        }
+    }
+}
