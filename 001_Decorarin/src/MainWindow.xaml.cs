@@ -761,17 +761,17 @@ namespace Decorarin
                     string content = contents[i];
                     string filename = filenames.Count > 0 ? filenames[i] : "output.png";
                     string path = Project.OutputPreviewPath + '\\' + filename;
-                    MileZo.ImageType type = ImageType.PNG;
+                    MileZo.ImageType type = ImageType.Png;
                     // The format comes from the extension, compared case-sensitively; any
                     // extension other than .jpg, .jpeg or .bmp, or none at all, is written as PNG.
                     string ext = Path.GetExtension(filename);
                     if (ext == ".jpg" || ext == ".jpeg")
                     {
-                        type = ImageType.JPG;
+                        type = ImageType.Jpg;
                     }
                     else if (ext == ".bmp")
                     {
-                        type = ImageType.BMP;
+                        type = ImageType.Bmp;
                     }
                     if (Project.IsCheckPreviewOverride)
                     {

@@ -238,14 +238,14 @@ namespace Decorarin
                     if (!char.IsControl(c) && !char.IsWhiteSpace(c))
                     {
                         BitmapSource img = DecoTextGenerator.Create(c, Project);
-                        MileZo.ImageType imagetype = MileZo.ImageType.PNG;
+                        MileZo.ImageType imagetype = MileZo.ImageType.Png;
                         if (Project.OutputAsJpg)
                         {
-                            imagetype = MileZo.ImageType.JPG;
+                            imagetype = MileZo.ImageType.Jpg;
                         }
                         else if (Project.OutputAsBmp)
                         {
-                            imagetype = MileZo.ImageType.BMP;
+                            imagetype = MileZo.ImageType.Bmp;
                         }
                         // The name uses the rendered image's size, truncated to int, so %w and %h
                         // match the saved file's pixels.
