@@ -57,6 +57,7 @@ namespace Decorarin
                 {
                     _filename = fn;
                     SetProject(XmlIO.Open<Project>(_filename), _filename);
+                    Project.AfterDeserialize();
                     SetupListBoxFont();
                 }
             }
@@ -804,7 +805,7 @@ namespace Decorarin
 
         private void newCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            MessageBoxResult r = MessageBox.Show("今までの変更が破棄されます。\nよろしいですか？", "新規作成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBoxResult r = MessageBox.Show("今までの変更が破棄されます。\nよろしいですか？", "新規作成", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk);
             if (r == MessageBoxResult.OK)
             {
                 SetProject(new Project(), "");
