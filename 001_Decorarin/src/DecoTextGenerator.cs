@@ -16,13 +16,13 @@ namespace Decorarin
 		/// </summary>
 		static int[] ox = { 1, 1, 1, 0,-1,-1,-1, 0 };
 		static int[] oy = { 1, 0,-1,-1,-1, 0, 1, 1 };
-		private static FormattedText GetText(char ch, TextParam param)
+		private static FormattedText GetText(string ch, TextParam param)
 		{
 			var t = new Typeface(param.Font);
 
 			// The "ja" culture fixes how the single character is shaped, whatever culture the
 			// user's system has.
-			var ret = new FormattedText(ch.ToString(), System.Globalization.CultureInfo.GetCultureInfo("ja"), System.Windows.FlowDirection.LeftToRight,
+			var ret = new FormattedText(ch, System.Globalization.CultureInfo.GetCultureInfo("ja"), System.Windows.FlowDirection.LeftToRight,
 				t, param.Size,
 				new System.Windows.Media.SolidColorBrush(param.GetColor()));
 
@@ -32,6 +32,21 @@ namespace Decorarin
 			return ret;
 		}
 
+
+		/// <summary>
+		/// Splits text into the characters that get one image each. A surrogate pair, such as an
+		/// emoji, stays one character.
+		/// </summary>
+		public static System.Collections.Generic.IEnumerable<string> SplitChars(string text)
+		{
+			int i = 0;
+			while (i < text.Length)
+			{
+				int n = char.IsSurrogatePair(text, i) ? 2 : 1;
+				yield return text.Substring(i, n);
+				i += n;
+			}
+		}
 
 		/// <summary>
 		/// potのnullを無しにする代理
@@ -98,7 +113,7 @@ namespace Decorarin
 		/// <param name="ch"></param>
 		/// <param name="project"></param>
 		/// <returns></returns>
-		public static DecoTextImageSize GetImageSize(char ch, Project project)
+		public static DecoTextImageSize GetImageSize(string ch, Project project)
 		{
 			//入力は必ずバリデートしておく
 			//xxxParamはnullだとここで終わる
@@ -149,17 +164,20 @@ namespace Decorarin
 				// inside. Example: offset -3, weight 4 gives v = 5.
 				if (shadow_offset > 0.0)
 				{
-					// Max keeps whichever is larger, the glow padding or the shadow reach, since
-					// both hang off the same glyph box.
+					// Max keeps whichever is larger, the glow padding or the shadow reach. The
+					// shadow hangs off the glyph, which the glow has already moved in by half its
+					// weight, so that half is added to the reach.
 					var v = shadow_offset + (shadow_weight / 2.0);
-					width = Math.Max(width, tw + v);
-					height = Math.Max(height, th + v);
+					width = Math.Max(width, tw + blur_weight / 2 + v);
+					height = Math.Max(height, th + blur_weight / 2 + v);
 				}
 				else
 				{
+					// When the shadow reach moves the origin, the glow still needs its half weight
+					// on the right and bottom.
 					var v = -shadow_offset + (shadow_weight / 2.0);
-					width = Math.Max(width, tw + v);
-					height = Math.Max(height, th + v);
+					width = Math.Max(width, tw + blur_weight / 2 + v);
+					height = Math.Max(height, th + blur_weight / 2 + v);
 					offset_x = Math.Max(offset_x, toffset_x + v);
 					offset_y = Math.Max(offset_y, toffset_y + v);
 				}
@@ -189,7 +207,7 @@ namespace Decorarin
 		/// <param name="ch"></param>
 		/// <param name="project"></param>
 		/// <returns></returns>
-		public static BitmapSource Create(char ch, Project project)
+		public static BitmapSource Create(string ch, Project project)
 		{
 			
 			//入力は必ずバリデートしておく
@@ -224,7 +242,9 @@ namespace Decorarin
 				var bmp = GetTextEditableBitmap(offset_x, offset_y, edge_weight, shadow_param.GetColor(), text, (int)width, (int)height);
 
 				
-				bmp = GaussianBlur(bmp, (int)shadow_weight, shadow_param.GetColor());
+				// As for the glow, the blur radius is half the weight, the part GetImageSize
+				// reserves around the shadow.
+				bmp = GaussianBlur(bmp, (int)(shadow_weight) / 2, shadow_param.GetColor());
 				
 				shadow_image = bmp.GetBmp();
 

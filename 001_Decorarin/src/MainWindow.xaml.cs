@@ -22,6 +22,7 @@ namespace Decorarin
         private Thread _thread;
         private List<BitmapSource> _thread_bmps = new List<BitmapSource>();
         private bool _is_thread_run = true;
+        private bool _is_closed;
 
         private int _thread_timer;
 
@@ -56,9 +57,19 @@ namespace Decorarin
                 if (File.Exists(fn))
                 {
                     _filename = fn;
-                    SetProject(XmlIO.Open<Project>(_filename), _filename);
-                    Project.AfterDeserialize();
-                    SetupListBoxFont();
+                    try
+                    {
+                        SetProject(XmlIO.Open<Project>(_filename), _filename);
+                        Project.AfterDeserialize();
+                        SetupListBoxFont();
+                    }
+                    catch (Exception ex)
+                    {
+                        // The new project stays unnamed, so a later save cannot overwrite the
+                        // file that failed to load.
+                        _filename = "";
+                        MessageBox.Show("ファイルの読込に失敗しました\n\n" + ex.Message, "読込失敗", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
             // The polling thread is STA because it waits on dispatcher operations; it starts only
@@ -128,12 +139,21 @@ namespace Decorarin
         }
         /// <summary>
         /// Stops the polling loop and waits for it to finish so the process does not keep a
-        /// foreground thread alive after the window closes.
+        /// foreground thread alive after the window closes. When the window closes inside a
+        /// preview generation, the loop may be waiting for that generation, so it is left to end
+        /// by itself once the generation returns.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
-            _is_thread_run = false;
-            _thread.Join();
+            lock (_lock)
+            {
+                _is_closed = true;
+                _is_thread_run = false;
+            }
+            if (_genetext_operation == null || _genetext_operation.Status != System.Windows.Threading.DispatcherOperationStatus.Executing)
+            {
+                _thread.Join();
+            }
         }
 
         private void buttonPreview_Click(object sender, RoutedEventArgs e)
@@ -247,13 +267,16 @@ namespace Decorarin
                     }
                     // A generation already running is stopped first: clearing _is_thread_run makes
                     // the character loop in GenerateTextImageRun break out, and it is set back to
-                    // true once the aborted operation has finished.
+                    // true once the aborted operation has finished, unless the window has closed.
                     if (_genetext_operation != null && _genetext_operation.Status == System.Windows.Threading.DispatcherOperationStatus.Executing)
                     {
                         _is_thread_run = false;
                         _genetext_operation.Abort();
                         _genetext_operation.Wait();
-                        _is_thread_run = true;
+                        lock (_lock)
+                        {
+                            _is_thread_run = !_is_closed;
+                        }
                     }
 
                     // Runs on the dispatcher at ApplicationIdle so the old glyph images are
@@ -332,10 +355,10 @@ namespace Decorarin
                 double max_width = 0;
                 // The size of 'A' stands in for a space (half its width) and for the line height
                 // of every line.
-                BitmapSource img = GetTextImage('A');
+                BitmapSource img = GetTextImage("A");
                 double ch_width = img.Width;
                 double ch_height = img.Height;
-                foreach (char ch in preview_text)
+                foreach (string ch in DecoTextGenerator.SplitChars(preview_text))
                 {
                     // Holding _lock while checking the stop flag keeps this check in step with the
                     // timer updates done under the same lock.
@@ -347,16 +370,16 @@ namespace Decorarin
                         }
                         // '\r' is skipped so CRLF text from the TextBox breaks a line once, on the
                         // '\n'.
-                        if (ch == '\r')
+                        if (ch == "\r")
                         {
                             continue;
                         }
-                        else if (ch == ' ')
+                        else if (ch == " ")
                         {
                             width += ch_width * 0.5 + Project.GetCharSpacePixel();
                             continue;
                         }
-                        else if (ch == '\n')
+                        else if (ch == "\n")
                         {
                             max_width = Math.Max(max_width, width);
                             width = 0;
@@ -395,7 +418,7 @@ namespace Decorarin
                 MessageBox.Show("エラーが発生しました\n" + e.Message + '\n' + e.StackTrace, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
-        BitmapSource GetTextImage(char ch)
+        BitmapSource GetTextImage(string ch)
         {
             return DecoTextGenerator.Create(ch, Project);
         }
@@ -538,8 +561,17 @@ namespace Decorarin
 
             if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                XmlIO.Save(sfd.FileName, Project);
-                Project.UnsetDirty();
+                try
+                {
+                    XmlIO.Save(sfd.FileName, Project);
+                    _filename = sfd.FileName;
+                    Project.UnsetDirty();
+                    SetupTitle();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("ファイルの保存に失敗しました\n\n" + ex.Message, "保存失敗", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -550,7 +582,16 @@ namespace Decorarin
             if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 string fn = ofd.FileName;
-                SetProject(XmlIO.Open<Project>(fn), fn);
+                try
+                {
+                    SetProject(XmlIO.Open<Project>(fn), fn);
+                    Project.AfterDeserialize();
+                    SetupListBoxFont();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("ファイルの読込に失敗しました\n\n" + ex.Message, "読込失敗", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -615,21 +656,21 @@ namespace Decorarin
             double width = 0;
             double height = 0;
             double max_width = 0;
-            BitmapSource test_img = GetTextImage('A');
+            BitmapSource test_img = GetTextImage("A");
             double ch_width = test_img.Width;
             double ch_height = test_img.Height;
-            foreach (char ch in preview_text)
+            foreach (string ch in DecoTextGenerator.SplitChars(preview_text))
             {
-                if (ch == '\r')
+                if (ch == "\r")
                 {
                     continue;
                 }
-                else if (ch == ' ')
+                else if (ch == " ")
                 {
                     width += ch_width * 0.5 + Project.GetCharSpacePixel();
                     continue;
                 }
-                else if (ch == '\n')
+                else if (ch == "\n")
                 {
                     max_width = Math.Max(max_width, width);
                     width = 0;

@@ -58,7 +58,7 @@ namespace Decorarin
         /// <returns>The format.</returns>
         /// <param name="str">元文字列</param>
         /// <param name="ch">置き換える文字</param>
-        string ReplaceFormat(string str, char ch, int w, int h, string filename)
+        string ReplaceFormat(string str, string ch, int w, int h, string filename)
         {
             // Scans left to right with a one-character state: after '%', the next character picks
             // the substitution. A '%' at the very end of the string is dropped, since the loop
@@ -103,7 +103,7 @@ namespace Decorarin
                         // %n is the position of the first occurrence of the character in the
                         // output text, so a repeated character always gets its first index. A
                         // character not in the text (such as the preview 'a') falls back to 0.
-                        int index = textBoxChars.Text.IndexOf(ch);
+                        int index = textBoxChars.Text.IndexOf(ch, StringComparison.Ordinal);
                         if (index < 0) index = 0;
                         ret += index.ToString();
                     }
@@ -112,7 +112,7 @@ namespace Decorarin
                         // example, 'a' gives "97", and a three-byte character gives three numbers
                         // run together.
                         System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding();
-                        byte[] bytes = utf8.GetBytes(new char[]{ch});
+                        byte[] bytes = utf8.GetBytes(ch);
                         string utf8str = "";
                         foreach(byte b in bytes){
                             utf8str += b.ToString();
@@ -143,7 +143,7 @@ namespace Decorarin
         /// <param name="ch">絵文字</param>
         /// <param name="w">出力幅</param>
         /// <param name="h">出力高さ</param>
-        string GetOutputName(char ch, int w, int h)
+        string GetOutputName(string ch, int w, int h)
         {
             // The extension follows the first true flag in the order PNG, JPG, BMP. With no
             // project bound, the name is returned without any extension.
@@ -164,7 +164,7 @@ namespace Decorarin
         {
             // The preview uses a sample character and size, so %w and %h show 20 and 26 rather
             // than real measurements.
-            string str = GetOutputName('a', 20, 26);
+            string str = GetOutputName("a", 20, 26);
             // A WPF Label treats a single underscore as an access-key marker and hides it.
             // Doubling each underscore shows it literally.
             str = str.Replace("_", "__");
@@ -196,9 +196,9 @@ namespace Decorarin
                     }
                     is_format = false;
                 }
-                // This test runs after the placeholder check, so in "%%c" the second '%' starts a
-                // new placeholder and the 'c' is accepted.
-                if (c == '%')
+                // The character after a '%' is never the start of a new placeholder, so in "%%c"
+                // the 'c' is literal text, as ReplaceFormat writes it.
+                else if (c == '%')
                 {
                     is_format = true;
                 }
@@ -229,13 +229,13 @@ namespace Decorarin
             else
             {
                 if (Project == null) throw new InvalidOperationException("Projectが設定されていません");
-                List<char> error_chars = new List<char>();
+                List<string> error_chars = new List<string>();
                 string error_msg = "";
-                foreach (char c in OutputChars)
+                foreach (string c in DecoTextGenerator.SplitChars(OutputChars))
                 {
                     // Control and whitespace characters, such as line breaks typed into the box,
                     // are skipped and produce no image.
-                    if (!char.IsControl(c) && !char.IsWhiteSpace(c))
+                    if (!char.IsControl(c, 0) && !char.IsWhiteSpace(c, 0))
                     {
                         BitmapSource img = DecoTextGenerator.Create(c, Project);
                         MileZo.ImageType imagetype = MileZo.ImageType.Png;
@@ -280,7 +280,7 @@ namespace Decorarin
                 if (error_chars.Count > 0)
                 {
                     string error = "以下の文字が出力できませんでした\n";
-                    foreach (char c in error_chars)
+                    foreach (string c in error_chars)
                     {
                         error += c + " ";
                     }
@@ -413,12 +413,11 @@ namespace Decorarin
                     //書き出し
                     sw.WriteLine(script.Header);
 
-                    char c;
-                    // Unlike image output, every character is listed here, including control and
-                    // whitespace characters. The size comes from GetImageSize instead of
-                    // rendering.
-                    for (int i = 0; i < textBoxChars.Text.Length; i++){
-                        c = textBoxChars.Text[i];
+                    // As in image output, control and whitespace characters are skipped, so every
+                    // line names an image that was written. The size comes from GetImageSize
+                    // instead of rendering.
+                    foreach (string c in DecoTextGenerator.SplitChars(textBoxChars.Text)){
+                        if (char.IsControl(c, 0) || char.IsWhiteSpace(c, 0)) continue;
                         DecoTextImageSize imgsize = DecoTextGenerator.GetImageSize(c, Project);
                         int width = (int)imgsize.Width;
                         int height = (int)imgsize.Height;

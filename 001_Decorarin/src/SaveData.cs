@@ -169,12 +169,16 @@ namespace Decorarin
 		/// </summary>
 		public void AfterDeserialize()
 		{
-			// Scripts already in the list are not subscribed; only items added later get a
-			// handler.
+			// Scripts already in the list are subscribed here; items added later get a handler
+			// from Scripts_CollectionChanged.
 			TextParam.ObjectChanged += object_ObjectChanged;
 			ShadowParam.ObjectChanged += object_ObjectChanged;
 			BlurParam.ObjectChanged += object_ObjectChanged;
 			Scripts.CollectionChanged += Scripts_CollectionChanged;
+			foreach(ScriptData d in Scripts)
+			{
+				d.ObjectChanged += object_ObjectChanged;
+			}
 		}
 
 		/// <summary>
