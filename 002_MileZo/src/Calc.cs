@@ -20,28 +20,34 @@ namespace MileZo
             // The stream is opened before the type check, so an unsupported type still creates or
             // truncates the file at path.
             FileStream fs=new FileStream(path,FileMode.Create);
-            BitmapEncoder encoder=null;
-            if(type==ImageType.Png)
+            try
             {
-                encoder = new PngBitmapEncoder();
+                BitmapEncoder encoder=null;
+                if(type==ImageType.Png)
+                {
+                    encoder = new PngBitmapEncoder();
+                }
+                else if (type == ImageType.Bmp)
+                {
+                    encoder = new BmpBitmapEncoder();
+                }
+                else if (type == ImageType.Jpg)
+                {
+                    encoder = new JpegBitmapEncoder();
+                }
+                else
+                {
+                    // Only Png, Bmp and Jpg are supported.
+                    throw new InvalidOperationException();
+                }
+                encoder.Frames.Add(BitmapFrame.Create(bmp));
+                encoder.Save(fs);
+                fs.Flush();
             }
-            else if (type == ImageType.Bmp)
+            finally
             {
-                encoder = new BmpBitmapEncoder();
+                fs.Close();
             }
-            else if (type == ImageType.Jpg)
-            {
-                encoder = new JpegBitmapEncoder();
-            }
-            else
-            {
-                // Only Png, Bmp and Jpg are supported.
-                throw new InvalidOperationException();
-            }
-            encoder.Frames.Add(BitmapFrame.Create(bmp));
-            encoder.Save(fs);
-            fs.Flush();
-            fs.Close();
         }
 
         /// <summary>
@@ -145,9 +151,9 @@ namespace MileZo
         public static Color HsvToRgb(byte a,double h, double s, double v)
         {
             // Sector 0..5 of the hue circle; % 6 maps h=360 back to sector 0. f is the position
-            // within the sector.
+            // within the sector, taken before the wrap so that h=360 gives 0 like h=0.
             int h_se = (int)(h / 60) % 6;
-            double f = h / 60.0 - h_se;
+            double f = h / 60.0 - (int)(h / 60);
             double p = v * (1.0 - s);
             double q = v * (1.0 - f * s);
             double t = v * (1.0 - (1.0 - f) * s);

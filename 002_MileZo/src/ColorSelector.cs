@@ -44,10 +44,10 @@ namespace MileZo
 		//------------------------------------------------------------
 		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
 		{
-			// Returning before base.OnPropertyChanged also skips the base handling for every
-			// property while the lock is held, not just for Color.
-			if (_update_control_lock) return;
+			// The base handling runs for every property; only the marker update below is skipped
+			// while the lock is held.
 			base.OnPropertyChanged(e);
+			if (_update_control_lock) return;
 
 			if (e.Property.Name == "Color")
 			{
@@ -290,11 +290,17 @@ namespace MileZo
 		private void imageHue_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			// Holding the lock for the whole drag stops property echoes from moving the marker
-			// back. It is cleared only on button up, and mouse capture is what makes that event
-			// arrive.
+			// back. It is cleared on button up, which mouse capture makes arrive, or when the
+			// capture is lost first.
 			_update_control_lock = true;
 			imageHue.CaptureMouse();
 			UpdateH(e.GetPosition(imageHue));
+		}
+		//------------------------------------------------------------
+		protected override void OnLostMouseCapture(MouseEventArgs e)
+		{
+			base.OnLostMouseCapture(e);
+			_update_control_lock = false;
 		}
 		//------------------------------------------------------------
 		private void imageHue_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -39,9 +39,9 @@ namespace MileZo
 		public void Blending(EditableBitmap bmp)
 		{
 			//効果を受ける下のビットマップ
-			for (int x = 0; x < Width; x++)
+			for (int x = 0; x < PixelWidth; x++)
 			{
-				for (int y = 0; y < Height; y++)
+				for (int y = 0; y < PixelHeight; y++)
 				{
 					var color1 = GetPixel(x, y);
 					var color2 = bmp.GetPixel(x, y);
@@ -93,12 +93,12 @@ namespace MileZo
 		//------------------------------------------------------------
 		public void UnLock()
 		{
-			// The strict less-than skips the dirty rect when only one column was written, for
-			// example a single pixel.
-			if (_edit_minx < _edit_maxx)
+			// The box is empty only while nothing was written since Lock; a single pixel or column
+			// still gives a dirty rect.
+			if (_edit_minx <= _edit_maxx)
 			{
-				int w = Math.Min(_edit_maxx - _edit_minx + 1, (int)Width);
-				int h = Math.Min(_edit_maxy - _edit_miny + 1, (int)Height);
+				int w = Math.Min(_edit_maxx - _edit_minx + 1, PixelWidth);
+				int h = Math.Min(_edit_maxy - _edit_miny + 1, PixelHeight);
 				_bmp.AddDirtyRect(new System.Windows.Int32Rect(_edit_minx, _edit_miny, w, h));
 			}
 
@@ -143,9 +143,17 @@ namespace MileZo
 				throw new InvalidOperationException();
 			}
 
+			if (_bmp.Format == PixelFormats.Pbgra32)
+			{
+				// Premultiplied colour bytes must follow the alpha, so the colour is read back
+				// unpremultiplied and written again with the new alpha.
+				var color = GetPixel(x, y);
+				color.A = a;
+				SetPixel(x, y, color);
+				return;
+			}
 			uint col = GetByte(x, y);
-			// Only the alpha byte changes. For Pbgra32 the colour bytes are left as they were and
-			// are not rescaled.
+			// Only the alpha byte changes.
 			col = (col & 0x00ffffff) | (uint)a << 24;	//α値だけ差し替えて描画。
 			*(int*)(_bmp.BackBuffer + _bmp.BackBufferStride * y + x * 4) = (int)col;
 

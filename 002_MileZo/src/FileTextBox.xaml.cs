@@ -84,9 +84,12 @@ namespace MileZo
                 System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog();
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    // SetCurrentValue keeps any existing binding on FilePath.
+                    // SetCurrentValue keeps any existing binding on FilePath. A new path reaches
+                    // the textbox, whose TextChanged raises FileLoaded, so it is raised here only
+                    // for the same path.
+                    string old_path = FilePath;
                     this.SetCurrentValue(FilePathProperty, dlg.FileName);
-                    if(FileLoaded!=null)
+                    if(FileLoaded!=null && old_path == FilePath)
                     {
                         FileLoaded(this, EventArgs.Empty);
                     }
@@ -99,8 +102,9 @@ namespace MileZo
                 System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
+                    string old_path = FilePath;
                     this.SetCurrentValue(FilePathProperty, dlg.SelectedPath);
-                    if (FileLoaded != null)
+                    if (FileLoaded != null && old_path == FilePath)
                     {
                         FileLoaded(this, EventArgs.Empty);
                     }

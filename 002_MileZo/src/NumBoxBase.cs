@@ -115,8 +115,7 @@ namespace MileZo
                     Num = temp;
                     if (NumChanged != null)
                     {
-                        // Both arguments are the new value, because Num has already been assigned.
-                        NumChanged(this, new NumChangeEventArgs<T>(Num, temp));
+                        NumChanged(this, new NumChangeEventArgs<T>(last, temp));
                     }
                 }
             }

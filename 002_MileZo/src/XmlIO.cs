@@ -10,9 +10,15 @@ namespace MileZo
         {
             XmlSerializer stream = new XmlSerializer(typeof(T));
             FileStream file = new FileStream(filename, FileMode.Open);
-            T obj = (T)stream.Deserialize(file);
-            file.Close();
-            return obj;
+            try
+            {
+                T obj = (T)stream.Deserialize(file);
+                return obj;
+            }
+            finally
+            {
+                file.Close();
+            }
         }
 
         //½«Ä³¸öÊµÀý¶ÔÏóÐ´³öÎªxmlÎÄ¼þ
@@ -20,8 +26,14 @@ namespace MileZo
         {
             XmlSerializer stream = new XmlSerializer(typeof(T));
             FileStream file = new FileStream(filename, FileMode.Create);
-            stream.Serialize(file, obj);
-            file.Close();
+            try
+            {
+                stream.Serialize(file, obj);
+            }
+            finally
+            {
+                file.Close();
+            }
         }
     }
 }
