@@ -156,8 +156,8 @@ namespace Decorarin
 			var shadow_weight = 0.0;
 			if (shadow_param != null)
 			{
-				shadow_offset = shadow_param.GetShadwPixelOffset(text_param);
-				shadow_weight = shadow_param.GetShadwPixelWeight(text_param);
+				shadow_offset = shadow_param.GetShadowPixelOffset(text_param);
+				shadow_weight = shadow_param.GetShadowPixelWeight(text_param);
 
 				// A positive offset pushes the shadow right and down, so only the size grows. A
 				// negative one pushes it left and up, so the origin also moves to keep the shadow
@@ -324,9 +324,9 @@ namespace Decorarin
 			// Fill and outline share one colour, so only coverage (alpha) matters to the blur that
 			// follows.
 			var geo = text.BuildGeometry(new Point(x, y));
-			var alph_bursh = new SolidColorBrush(color);//アルファを入れる時はこれを使う(上書きする)
-			var alph_pen = new Pen(new SolidColorBrush(color), weight);
-			dc.DrawGeometry(alph_bursh, alph_pen, geo);
+			var alpha_brush = new SolidColorBrush(color);//アルファを入れる時はこれを使う(上書きする)
+			var alpha_pen = new Pen(new SolidColorBrush(color), weight);
+			dc.DrawGeometry(alpha_brush, alpha_pen, geo);
 			dc.Close();
 
 			var rtb = new RenderTargetBitmap(bmp_width, bmp_height, 96, 96, PixelFormats.Pbgra32);

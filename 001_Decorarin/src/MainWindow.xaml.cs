@@ -192,7 +192,7 @@ namespace Decorarin
             Project.DirtyChanged += Project_DirtyChanged;
             Project.UnsetDirty();
         }
-        string GetTiele()
+        string GetTitle()
         {
             if (String.IsNullOrEmpty(_filename))
             {
@@ -211,11 +211,11 @@ namespace Decorarin
         {
             if (Project.IsDirty)
             {
-                Title = GetTiele() + '*';
+                Title = GetTitle() + '*';
             }
             else
             {
-                Title = GetTiele();
+                Title = GetTitle();
             }
         }
         /// <summary>
@@ -913,7 +913,7 @@ namespace Decorarin
             }
         }
 
-        private void outputCommand_Excuted(object sender, ExecutedRoutedEventArgs e)
+        private void outputCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             OutputWindow w = new OutputWindow();
             w.Project = Project;

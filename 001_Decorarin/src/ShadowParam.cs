@@ -56,7 +56,7 @@ namespace Decorarin
         /// <summary>
         /// Offset is given per 32-point text. For example, Size 16 with Offset 1 gives 0.5 pixels.
         /// </summary>
-        public double GetShadwPixelOffset(TextParam param)
+        public double GetShadowPixelOffset(TextParam param)
         {
             return param.Size / 32d * Offset;
         }
@@ -64,7 +64,7 @@ namespace Decorarin
         /// <summary>
         /// Blur scales by Size / 32 in the same way. The defaults (Size 32, Blur 5) give 5 pixels.
         /// </summary>
-        public double GetShadwPixelWeight(TextParam param)
+        public double GetShadowPixelWeight(TextParam param)
         {
             return param.Size / 32d * Blur;
         }
