@@ -51,19 +51,17 @@ namespace MileZo
 						//▶白以下が反映され、黒だと黒になる。透明だと反映されない。
 						//▶つまりSetPixel画像を、黒で初期化して、白で書けば効果発生とする。
 						//50%を足す場合は足す前に50%にしておくこと。
-						double b = color2.R;
-						// Blending takes R, G and B from the top image but names them crosswise;
-						// each channel is still added to its own channel.
+						double r = color2.R;
 						double g = color2.G;
-						double r = color2.B;
+						double b = color2.B;
 
 						//減らす前に合成前の色を保存しておくこと、順番変えちゃ駄目、最重要
-						double rmm = color1.R * (color1.A / 255.0);
-						double rgg = color1.G * (color1.A / 255.0);
-						double rbb = color1.B * (color1.A / 255.0);
-						color1.R = (byte)Math.Min(255, rmm + b);
-						color1.G = (byte)Math.Min(255, rgg + g);
-						color1.B = (byte)Math.Min(255, rbb + r);
+						double r1 = color1.R * (color1.A / 255.0);
+						double g1 = color1.G * (color1.A / 255.0);
+						double b1 = color1.B * (color1.A / 255.0);
+						color1.R = (byte)Math.Min(255, r1 + r);
+						color1.G = (byte)Math.Min(255, g1 + g);
+						color1.B = (byte)Math.Min(255, b1 + b);
 						// The result takes the larger of the two alphas, so blending never lowers
 						// opacity.
 						color1.A = Math.Max(color2.A, color1.A);
@@ -121,9 +119,9 @@ namespace MileZo
 				//白背景に対して、割合を指定して描画するので、本当は半透明、実態は白に対していい感じに混ぜた(255, 128, 128, 128)を指定する。
 				// 例外として、透明に赤の表現だと本来は (0, 0, 0, 0)を指定するが
 				//全背景は透明なのでR,G,Bにそういった情報を持たせてきちゃ駄目、逆にぶっ壊れる。
-				byte r = (byte)((double)color.R / 255.0 * color.A);
-				byte g = (byte)((double)color.G / 255.0 * color.A);
-				byte b = (byte)((double)color.B / 255.0 * color.A);
+				byte r = (byte)(color.R / 255.0 * color.A);
+				byte g = (byte)(color.G / 255.0 * color.A);
+				byte b = (byte)(color.B / 255.0 * color.A);
 				c = (uint)color.A << 24 | (uint)r << 16 | (uint)g << 8 | b; 
 			}
 			*(int*)(_bmp.BackBuffer + _bmp.BackBufferStride * y + x * 4) = (int)c;
@@ -174,23 +172,22 @@ namespace MileZo
 		{
 			uint col = GetByte(x, y);
 			byte a = (byte)((col & 0xff000000) >> 24);
-			// The names here are crossed: the high byte is R, not B. FromArgb below receives them
-			// in order, so the returned colour still has R, G and B in the right place.
-			byte b = (byte)((col & 0x00ff0000) >> 16);
+			// Bgra32 keeps R in the high colour byte and B in the low one.
+			byte r = (byte)((col & 0x00ff0000) >> 16);
 			byte g = (byte)((col & 0x0000ff00) >> 8);
-			byte r = (byte)((col & 0x000000ff));
+			byte b = (byte)((col & 0x000000ff));
 
 			//PBGRA32の文書に書いてあった計算方法を逆算して求める
 			if (_bmp.Format == PixelFormats.Pbgra32 && a > 0)
 			{
 				// Undoes premultiplication, for example 128/128*255 = 255. The Min caps the result
 				// at 255, since a colour byte can exceed alpha.
-				b = (byte)(Math.Min(((double)b / (double)a) * 255.0, 255));
-				g = (byte)(Math.Min(((double)g / (double)a) * 255.0, 255));
-				r = (byte)(Math.Min(((double)r / (double)a) * 255.0, 255));
+				r = (byte)(Math.Min(((double)r / a) * 255.0, 255));
+				g = (byte)(Math.Min(((double)g / a) * 255.0, 255));
+				b = (byte)(Math.Min(((double)b / a) * 255.0, 255));
 			}
 
-			return System.Windows.Media.Color.FromArgb(a, b, g, r);
+			return System.Windows.Media.Color.FromArgb(a, r, g, b);
 		}
 		//------------------------------------------------------------
 		public byte GetA(int x, int y)
