@@ -183,7 +183,7 @@ namespace Decorarin
 				}
 			}
 
-			var ret = new DecoTextImageSize()
+			return new DecoTextImageSize()
 			{
 				Width = width,
 				Height = height,
@@ -194,8 +194,6 @@ namespace Decorarin
 				ShadowWeight = shadow_weight,
 				EdgeWeight = edge_weight,
 			};
-
-			return ret;
 			
 		}
 
@@ -332,9 +330,7 @@ namespace Decorarin
 			var rtb = new RenderTargetBitmap(bmp_width, bmp_height, 96, 96, PixelFormats.Pbgra32);
 			rtb.Render(dv);
 
-			var bmp = new EditableBitmap(rtb);
-
-			return bmp;
+			return new EditableBitmap(rtb);
 		}
 
 		/// <summary>

@@ -18,8 +18,8 @@ namespace Decorarin
             // Ordered after InitializeComponent because labelVersion is only assigned once the
             // XAML is loaded; ProductVersion is read from the running assembly's file, not its
             // assembly version.
-            FileVersionInfo AssemblyInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            labelVersion.Content = "ver " + AssemblyInfo.ProductVersion;
+            FileVersionInfo version_info = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+            labelVersion.Content = "ver " + version_info.ProductVersion;
         }
 
         private void textBlockLink_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

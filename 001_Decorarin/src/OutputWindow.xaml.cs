@@ -394,7 +394,7 @@ namespace Decorarin
                     if (Project.IsCheckScriptOverride && System.IO.File.Exists(output_script_path))
                     {
                         MessageBoxResult dialog = MessageBox.Show(
-                            "同名のファイルが存在します。\n" + "" +
+                            "同名のファイルが存在します。\n" +
                             script.FileName +
                             "\n上書きしますか？",
                             "確認", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);

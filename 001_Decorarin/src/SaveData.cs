@@ -42,7 +42,7 @@ namespace Decorarin
 			object ret;
 			if(_object_map.TryGetValue(name,out ret))
 			{
-				return (T)ret; ;
+				return (T)ret;
 			}
 			return default(T);
 		}

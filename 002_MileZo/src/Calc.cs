@@ -215,7 +215,7 @@ namespace MileZo
 
             DrawingVisual visual = new DrawingVisual();
             DrawingContext context = visual.RenderOpen();
-            context.DrawRectangle(new SolidColorBrush(Color.FromArgb(255,255,255,255)), null, new Rect(0, 0, width, height));
+            context.DrawRectangle(new SolidColorBrush(Colors.White), null, new Rect(0, 0, width, height));
 
             //»æ»ÆÎ¨Ò»ÔìÐÍ
             for(int j=0;j<=width/rect_size;j++)

@@ -193,8 +193,7 @@ namespace MileZo
 		public byte GetA(int x, int y)
 		{
 			uint col = GetByte(x, y);
-			byte a = (byte)((col & 0xff000000) >> 24);
-			return a;
+			return (byte)((col & 0xff000000) >> 24);
 		}
 		//------------------------------------------------------------
 	}

@@ -9,8 +9,7 @@ namespace MileZo
         {
             // Background threads do not keep the process alive, so the work is dropped when the
             // application exits. Exceptions are not caught here.
-            ThreadStart ts = new ThreadStart(func.Invoke);
-            Thread thread=new Thread(ts);
+            Thread thread=new Thread(func.Invoke);
             thread.IsBackground=true;
             thread.Start();
         }

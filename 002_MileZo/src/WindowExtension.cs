@@ -12,11 +12,11 @@ namespace MileZo
         /// </summary>
         public static void BeginInvoke(this Window window, DispatcherObject obj, Action action)
         {
-            obj.Dispatcher.BeginInvoke(new Action(action.Invoke));
+            obj.Dispatcher.BeginInvoke(action);
         }
         public static void BeginInvoke(this Window window, DispatcherObject obj, Action action, DispatcherPriority priority)
         {
-            obj.Dispatcher.BeginInvoke(new Action(action.Invoke), priority);
+            obj.Dispatcher.BeginInvoke(action, priority);
         }
         /// <summary>
         /// Queues the action on the window's own dispatcher, so it is safe to call from any thread.

@@ -8,12 +8,11 @@ namespace MileZo
         //´ÓxmlÎÄ¼þ¶ÁÈ¡³öÊµÀý
         public static T Open<T>(string filename)
         {
-            XmlSerializer stream = new XmlSerializer(typeof(T));
+            XmlSerializer serializer = new XmlSerializer(typeof(T));
             FileStream file = new FileStream(filename, FileMode.Open);
             try
             {
-                T obj = (T)stream.Deserialize(file);
-                return obj;
+                return (T)serializer.Deserialize(file);
             }
             finally
             {
@@ -24,11 +23,11 @@ namespace MileZo
         //½«Ä³¸öÊµÀý¶ÔÏóÐ´³öÎªxmlÎÄ¼þ
         public static void Save<T>(string filename, T obj)
         {
-            XmlSerializer stream = new XmlSerializer(typeof(T));
+            XmlSerializer serializer = new XmlSerializer(typeof(T));
             FileStream file = new FileStream(filename, FileMode.Create);
             try
             {
-                stream.Serialize(file, obj);
+                serializer.Serialize(file, obj);
             }
             finally
             {
