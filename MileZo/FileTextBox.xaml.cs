@@ -84,15 +84,7 @@ namespace MileZo
                 System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog();
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    // SetCurrentValue keeps any existing binding on FilePath. A new path reaches
-                    // the textbox, whose TextChanged raises FileLoaded, so it is raised here only
-                    // for the same path.
-                    string old_path = FilePath;
-                    this.SetCurrentValue(FilePathProperty, dlg.FileName);
-                    if(FileLoaded!=null && old_path == FilePath)
-                    {
-                        FileLoaded(this, EventArgs.Empty);
-                    }
+                    SetDialogPath(dlg.FileName);
                 }
             }
             else
@@ -102,13 +94,21 @@ namespace MileZo
                 System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    string old_path = FilePath;
-                    this.SetCurrentValue(FilePathProperty, dlg.SelectedPath);
-                    if (FileLoaded != null && old_path == FilePath)
-                    {
-                        FileLoaded(this, EventArgs.Empty);
-                    }
+                    SetDialogPath(dlg.SelectedPath);
                 }
+            }
+        }
+
+        private void SetDialogPath(string path)
+        {
+            // SetCurrentValue keeps any existing binding on FilePath. A new path reaches the
+            // textbox, whose TextChanged raises FileLoaded, so it is raised here only for the
+            // same path.
+            string old_path = FilePath;
+            this.SetCurrentValue(FilePathProperty, path);
+            if (FileLoaded != null && old_path == FilePath)
+            {
+                FileLoaded(this, EventArgs.Empty);
             }
         }
 
