@@ -206,6 +206,15 @@ namespace Decorarin
             return "出力ファイル名にフォーマット文字が存在しません";
         }
 
+        /// <summary>
+        /// Control and whitespace characters, such as line breaks typed into the box, get no
+        /// image and so no script line.
+        /// </summary>
+        static bool IsImageChar(string c)
+        {
+            return !char.IsControl(c, 0) && !char.IsWhiteSpace(c, 0);
+        }
+
         private void buttonOutput_Click(object sender, RoutedEventArgs e)
         {
             // The format is checked before the other conditions, but its message is shown only
@@ -233,9 +242,7 @@ namespace Decorarin
                 string error_msg = "";
                 foreach (string c in DecoTextGenerator.SplitChars(OutputChars))
                 {
-                    // Control and whitespace characters, such as line breaks typed into the box,
-                    // are skipped and produce no image.
-                    if (!char.IsControl(c, 0) && !char.IsWhiteSpace(c, 0))
+                    if (IsImageChar(c))
                     {
                         BitmapSource img = DecoTextGenerator.Create(c, Project);
                         MileZo.ImageType imagetype = MileZo.ImageType.Png;
@@ -413,11 +420,10 @@ namespace Decorarin
                     //書き出し
                     sw.WriteLine(script.Header);
 
-                    // As in image output, control and whitespace characters are skipped, so every
-                    // line names an image that was written. The size comes from GetImageSize
-                    // instead of rendering.
+                    // Only characters that get an image get a line, so every line names an image
+                    // that was written. The size comes from GetImageSize instead of rendering.
                     foreach (string c in DecoTextGenerator.SplitChars(textBoxChars.Text)){
-                        if (char.IsControl(c, 0) || char.IsWhiteSpace(c, 0)) continue;
+                        if (!IsImageChar(c)) continue;
                         DecoTextImageSize imgsize = DecoTextGenerator.GetImageSize(c, Project);
                         int width = (int)imgsize.Width;
                         int height = (int)imgsize.Height;
